@@ -78,7 +78,7 @@ public sealed class InstallerEngine
     private bool ShouldUseRollback(InstallerOperation operation)
     {
         if (!_cfg.FastInstallation) return true;
-        return operation != InstallerOperation.Fresh && _cfg.BackupBeforeMaintenance;
+        return operation != InstallerOperation.Install && _cfg.BackupBeforeMaintenance;
     }
 
     public async Task<PreflightResult> PreflightAsync(string installPath, InstallerOperation operation, CancellationToken ct)
@@ -415,7 +415,7 @@ public sealed class InstallerEngine
     private async Task<List<ManifestFile>> DetermineRequiredFilesAsync(RemoteManifest manifest, string installPath, InstallerOperation operation, CancellationToken ct)
     {
         if (!manifest.IsFileManifest) return new List<ManifestFile>();
-        if ((operation == InstallerOperation.Fresh || operation == InstallerOperation.Reinstall) && !ExistingInstallDetected(installPath))
+        if ((operation == InstallerOperation.Install || operation == InstallerOperation.Reinstall) && !ExistingInstallDetected(installPath))
             return manifest.Files.ToList();
         if (operation == InstallerOperation.Reinstall) return manifest.Files.ToList();
 
