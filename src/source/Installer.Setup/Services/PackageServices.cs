@@ -34,9 +34,9 @@ namespace Installer.Setup.Services
 
     public sealed class DownloadService : IDisposable
     {
-        private readonly HttpClient _http=new(){Timeout=TimeSpan.FromSeconds(60)};
+        private readonly HttpClient _http=new();
         private readonly bool _allowInsecureHttp, _hasExplicitDownloadSources;
-        public DownloadService(bool allowInsecureHttp,bool hasExplicitDownloadSources){_allowInsecureHttp=allowInsecureHttp;_hasExplicitDownloadSources=hasExplicitDownloadSources;_http.DefaultRequestHeaders.UserAgent.ParseAdd("BridaNor-Setup");}
+        public DownloadService(bool allowInsecureHttp,bool hasExplicitDownloadSources){_allowInsecureHttp=allowInsecureHttp;_hasExplicitDownloadSources=hasExplicitDownloadSources;}
 
         public async Task<RemoteManifest> GetManifestAsync(IEnumerable<string> urls,CancellationToken ct)
         {
