@@ -38,32 +38,26 @@ namespace Installer.Setup.Services
         private readonly bool _allowInsecureHttp, _hasExplicitDownloadSources;
         public DownloadService(bool allowInsecureHttp,bool hasExplicitDownloadSources){_allowInsecureHttp=allowInsecureHttp;_hasExplicitDownloadSources=hasExplicitDownloadSources;}
 
-        public async Task<RemoteManifest> GetManifestAsync(IEnumerable<string> urls,CancellationToken ct)
+        public Task<RemoteManifest> GetManifestAsync(IEnumerable<string> urls,CancellationToken ct)=>FromFirstAsync(urls,async url=>
         {
-            var errors=new List<string>();
-            foreach(var url in Candidates(urls))
-            {
-                try
-                {
-                    EnsureAllowed(url);
-                    var manifest=JsonSerializer.Deserialize<RemoteManifest>(await _http.GetStringAsync(url,ct),new JsonSerializerOptions{PropertyNameCaseInsensitive=true})??throw new InvalidOperationException("manifest vazio.");
-                    if(!manifest.IsFileManifest&&string.IsNullOrWhiteSpace(manifest.PackageUrl)&&!_hasExplicitDownloadSources)throw new InvalidOperationException("o manifest não informa PackageUrl nem Files.");
-                    manifest.SourceUrl=url; return manifest;
-                }
-                catch(Exception ex) when(!ct.IsCancellationRequested){errors.Add(url+": "+ex.Message);}
-            }
-            throw new InvalidOperationException("Não foi possível obter o manifest de instalação."+(errors.Count==0?" Nenhuma URL configurada.":Environment.NewLine+string.Join(Environment.NewLine,errors)));
-        }
+            var manifest=JsonSerializer.Deserialize<RemoteManifest>(await _http.GetStringAsync(url,ct),new JsonSerializerOptions{PropertyNameCaseInsensitive=true})??throw new InvalidOperationException("manifest vazio.");
+            if(!manifest.IsFileManifest&&string.IsNullOrWhiteSpace(manifest.PackageUrl)&&!_hasExplicitDownloadSources)throw new InvalidOperationException("o manifest não informa PackageUrl nem Files.");
+            manifest.SourceUrl=url; return manifest;
+        },"Não foi possível obter o manifest de instalação.",ct);
 
-        public async Task DownloadFileResumableAsync(IEnumerable<string> urls,string targetPath,long expectedSize,IProgress<(long Bytes,long Total,double BytesPerSecond)>? progress,CancellationToken ct)
+        public Task DownloadFileResumableAsync(IEnumerable<string> urls,string targetPath,long expectedSize,IProgress<(long Bytes,long Total,double BytesPerSecond)>? progress,CancellationToken ct)=>
+            FromFirstAsync(urls,async url=>{await DownloadAsync(url,targetPath,expectedSize,progress,ct);return true;},"Não foi possível baixar o arquivo de nenhuma fonte.",ct);
+
+        /// <summary>Tries each allowed URL in order; when none succeeds, throws naming each URL's failure.</summary>
+        private async Task<T> FromFirstAsync<T>(IEnumerable<string> urls,Func<string,Task<T>> fetch,string failure,CancellationToken ct)
         {
             var errors=new List<string>();
-            foreach(var url in Candidates(urls))
+            foreach(var url in urls.Where(x=>!string.IsNullOrWhiteSpace(x)).Select(x=>x.Trim()).Distinct(StringComparer.OrdinalIgnoreCase))
             {
-                try{EnsureAllowed(url);await DownloadAsync(url,targetPath,expectedSize,progress,ct);return;}
+                try{EnsureAllowed(url);return await fetch(url);}
                 catch(Exception ex) when(!ct.IsCancellationRequested){errors.Add(url+": "+ex.Message);}
             }
-            throw new InvalidOperationException("Não foi possível baixar o arquivo de nenhuma fonte."+(errors.Count==0?" Nenhuma URL configurada.":Environment.NewLine+string.Join(Environment.NewLine,errors)));
+            throw new InvalidOperationException(failure+(errors.Count==0?" Nenhuma URL configurada.":Environment.NewLine+string.Join(Environment.NewLine,errors)));
         }
 
         private async Task DownloadAsync(string url,string targetPath,long expectedSize,IProgress<(long Bytes,long Total,double BytesPerSecond)>? progress,CancellationToken ct)
@@ -92,7 +86,6 @@ namespace Installer.Setup.Services
             if(!Uri.TryCreate(url,UriKind.Absolute,out var uri)||(uri.Scheme!=Uri.UriSchemeHttps&&uri.Scheme!=Uri.UriSchemeHttp))throw new InvalidOperationException("URL inválida.");
             if(uri.Scheme==Uri.UriSchemeHttp&&!_allowInsecureHttp)throw new InvalidOperationException("HTTP sem criptografia está bloqueado (AllowInsecureHttp=false).");
         }
-        private static IEnumerable<string> Candidates(IEnumerable<string> urls)=>urls.Where(x=>!string.IsNullOrWhiteSpace(x)).Select(x=>x.Trim()).Distinct(StringComparer.OrdinalIgnoreCase);
         public void Dispose()=>_http.Dispose();
     }
 
