@@ -130,6 +130,15 @@ public sealed class InstallerTests : IDisposable
         _server.Files["/escaped.txt"] = [(byte)'x'];
         _server.Files["/manifest.json"] = Json(new { baseUrl = _server.Url + "files/", files = new[] { new { path = "../escaped.txt", sha256 = Sha([(byte)'x']), size = 1 } } });
         Assert.Contains("Caminho inválido no manifest", await Refused(Config()));
+        // A hash with separators still names a file inside the cache: the file beside the cache is left alone.
+        var hash = "../" + new string('a', 61); var beside = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "BridaNor", "Cache", hash[3..]);
+        File.WriteAllText(beside + ".zip", "keep"); File.WriteAllText(beside + ".bin", "keep");
+        ServePackage(Zip(launcher), sha: hash);
+        Assert.Contains("SHA-256 do pacote não confere", await Refused(Config()));
+        _server.Files["/manifest.json"] = Json(new { baseUrl = _server.Url, files = new[] { new { path = "escaped.txt", sha256 = hash, size = 1 } } });
+        Assert.Contains("SHA-256 inválido no arquivo", await Refused(Config()));
+        Assert.Equal(["keep", "keep"], new[] { beside + ".zip", beside + ".bin" }.Select(File.ReadAllText));
+        File.Delete(beside + ".zip"); File.Delete(beside + ".bin");
     }
 
     [Fact]

@@ -308,7 +308,7 @@ public sealed class InstallerEngine
             ct.ThrowIfCancellationRequested();
             var file = needed[n];
             status($"Baixando arquivo {n + 1} de {needed.Count}: {file.Path}");
-            var cache = Path.Combine(cacheRoot, file.Sha256.ToLowerInvariant() + ".bin");
+            var cache = Path.Combine(cacheRoot, Path.GetFileName(file.Sha256.ToLowerInvariant()) + ".bin");
             var urls = ResolveFileUrls(manifest, file);
             var progress = new Progress<(long Bytes, long Total, double BytesPerSecond)>(p =>
             {
@@ -345,7 +345,7 @@ public sealed class InstallerEngine
     {
         var cacheRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "BridaNor", "Cache", "packages");
         Directory.CreateDirectory(cacheRoot);
-        var cache = Path.Combine(cacheRoot, (manifest.Sha256.Length == 64 ? manifest.Sha256 : "package") + ".zip");
+        var cache = Path.Combine(cacheRoot, (manifest.Sha256.Length == 64 ? Path.GetFileName(manifest.Sha256) : "package") + ".zip");
         using var downloader = new DownloadService(_cfg.AllowInsecureHttp, HasExplicitDownloadSources);
         status("Baixando " + manifest.Version + " com retomada automática...");
         var downloadCandidates = ResolveLegacyPackageUrls(manifest).ToList();
@@ -477,7 +477,7 @@ public sealed class InstallerEngine
     private static string SanitizeRelativePath(string relative)
     {
         var normalized = relative.Replace('/', Path.DirectorySeparatorChar).Replace('\\', Path.DirectorySeparatorChar).TrimStart(Path.DirectorySeparatorChar);
-        if (normalized.Split(Path.DirectorySeparatorChar).Any(x => x == "..")) throw new InvalidOperationException("Caminho inválido no manifest: " + relative);
+        if (Path.IsPathRooted(normalized) || normalized.Split(Path.DirectorySeparatorChar).Any(x => x == "..")) throw new InvalidOperationException("Caminho inválido no manifest: " + relative);
         return normalized;
     }
 
