@@ -123,25 +123,25 @@ public sealed class InstallerEngine
         var rollback = ShouldUseRollback(operation);
         // Fresh embedded installs get a larger margin because the same payload is stored once
         // in the setup and again while extracting. Rollback also keeps a staging+backup copy.
-        long required_space;
+        long requiredSpace;
         if (UsesEmbeddedPackage)
         {
             var extractedBytes = _cfg.EmbeddedUncompressedSizeBytes > 0
                 ? _cfg.EmbeddedUncompressedSizeBytes
                 : neededBytes * 2;
-            required_space = rollback
+            requiredSpace = rollback
                 ? extractedBytes + neededBytes + Math.Max(extractedBytes, neededBytes) + 256L * 1024 * 1024
                 : extractedBytes + neededBytes + 128L * 1024 * 1024;
         }
         else if (manifest.IsFileManifest)
         {
-            required_space = rollback
+            requiredSpace = rollback
                 ? (long)(neededBytes * 2.25) + 256L * 1024 * 1024
                 : neededBytes + 128L * 1024 * 1024;
         }
         else
         {
-            required_space = rollback
+            requiredSpace = rollback
                 ? (long)(neededBytes * 3.2) + 256L * 1024 * 1024
                 : (long)(neededBytes * 2.2) + 128L * 1024 * 1024;
         }
@@ -149,7 +149,7 @@ public sealed class InstallerEngine
         var result = new PreflightResult
         {
             Manifest = manifest,
-            RequiredBytes = Math.Max(required_space, 256L * 1024 * 1024),
+            RequiredBytes = Math.Max(requiredSpace, 256L * 1024 * 1024),
             AvailableBytes = available,
             FilesToDownload = filesToDownload,
             TotalFiles = totalFiles,
@@ -383,9 +383,9 @@ public sealed class InstallerEngine
 
         if (configured.Count > 0)
         {
-            foreach (var base_ in configured.Distinct(StringComparer.OrdinalIgnoreCase))
+            foreach (var configuredUrl in configured.Distinct(StringComparer.OrdinalIgnoreCase))
             {
-                if (!Uri.TryCreate(base_, UriKind.Absolute, out var uri)) continue;
+                if (!Uri.TryCreate(configuredUrl, UriKind.Absolute, out var uri)) continue;
                 if (Path.HasExtension(uri.AbsolutePath)) yield return uri.ToString();
                 else yield return CombineUrl(uri.ToString(), fileName);
             }
@@ -447,9 +447,9 @@ public sealed class InstallerEngine
 
         if (configured.Count > 0)
         {
-            foreach (var base_ in configured.Distinct(StringComparer.OrdinalIgnoreCase))
+            foreach (var configuredUrl in configured.Distinct(StringComparer.OrdinalIgnoreCase))
             {
-                if (!Uri.TryCreate(base_, UriKind.Absolute, out var uri)) continue;
+                if (!Uri.TryCreate(configuredUrl, UriKind.Absolute, out var uri)) continue;
                 var folderBase = Path.HasExtension(uri.AbsolutePath) ? new Uri(uri, "./").ToString() : uri.ToString();
                 yield return CombineUrl(folderBase, file.Path);
             }
