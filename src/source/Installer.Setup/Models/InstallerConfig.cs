@@ -37,7 +37,7 @@ namespace Installer.Setup.Models
         public string RegistryValueName { get; set; } = "Cstrike";
         public string RegistryValueData { get; set; } = @"C:\Program Files\Counter-Strike\";
         public List<RegistryEntry> RegistryEntries { get; set; } = [];
-        public List<string> ProtectedProcesses { get; set; } = ["BridaNorLauncher.exe", "cs.exe", @"Steam.exe"];
+        public List<string> ProtectedProcesses { get; set; } = ["BridaNorLauncher.exe", "cs.exe", "Steam.exe"];
         public bool ShowOpenFolderAction { get; set; } = true;
         public bool ShowWebsiteAction { get; set; } = true;
         public string WelcomeHeadline { get; set; } = "Instale em poucos passos";

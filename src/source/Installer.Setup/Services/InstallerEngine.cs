@@ -244,8 +244,7 @@ public sealed class InstallerEngine
             await File.WriteAllTextAsync(Path.Combine(installPath, "installer-state.json"), JsonSerializer.Serialize(state, new JsonSerializerOptions { WriteIndented = true }), ct);
 
             var shortcutName = string.IsNullOrWhiteSpace(_cfg.ShortcutName) ? "Jogar Counter-Strike 1.6" : _cfg.ShortcutName.Trim();
-            var sourceShortcutIcon = await ShortcutIconService.InstallIfIncludedAsync(_cfg.ShortcutIconIncluded, installPath, ct);
-            var shortcutIcon = sourceShortcutIcon ?? mainExe;
+            var shortcutIcon = await ShortcutIconService.InstallIfIncludedAsync(_cfg.ShortcutIconIncluded, installPath, ct) ?? mainExe;
             if (desktopShortcut)
             {
                 status("Criando atalho na Área de Trabalho...");
@@ -378,7 +377,7 @@ public sealed class InstallerEngine
             fileName = Path.GetFileName(manifest.PackageUrl);
 
         var configured = new List<string>();
-        if (!string.IsNullOrWhiteSpace(_cfg.PackageDownloadUrl)) configured.Add(_cfg.PackageDownloadUrl!);
+        if (!string.IsNullOrWhiteSpace(_cfg.PackageDownloadUrl)) configured.Add(_cfg.PackageDownloadUrl);
         configured.AddRange(_cfg.PackageMirrorUrls.Where(x => !string.IsNullOrWhiteSpace(x)));
 
         if (configured.Count > 0)
@@ -442,7 +441,7 @@ public sealed class InstallerEngine
     private IEnumerable<string> ResolveFileUrls(RemoteManifest manifest, ManifestFile file)
     {
         var configured = new List<string>();
-        if (!string.IsNullOrWhiteSpace(_cfg.PackageDownloadUrl)) configured.Add(_cfg.PackageDownloadUrl!);
+        if (!string.IsNullOrWhiteSpace(_cfg.PackageDownloadUrl)) configured.Add(_cfg.PackageDownloadUrl);
         configured.AddRange(_cfg.PackageMirrorUrls.Where(x => !string.IsNullOrWhiteSpace(x)));
 
         if (configured.Count > 0)
@@ -494,7 +493,7 @@ public sealed class InstallerEngine
 
     public void OpenWebsite()
     {
-        if (!string.IsNullOrWhiteSpace(_cfg.Website)) System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(_cfg.Website!) { UseShellExecute = true });
+        if (!string.IsNullOrWhiteSpace(_cfg.Website)) System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(_cfg.Website) { UseShellExecute = true });
     }
 
     private static string FormatBytes(long value)
